@@ -85,7 +85,7 @@ namespace AuthenticationClient
         {
             if (string.IsNullOrWhiteSpace(userName) || string.IsNullOrWhiteSpace(password))
             {
-                return new AuthenticationResponse(false, ErrorCode.invalid_input_format, null);
+                return new AuthenticationResponse(false, ErrorCode.INVALID_INPUT, null);
             }
 
             return await DoGetRequest<AuthenticationResponse>("authenticate?username=" + Uri.EscapeDataString(userName) + "&password=" + Uri.EscapeDataString(password));
@@ -121,7 +121,7 @@ namespace AuthenticationClient
         {
             if (string.IsNullOrWhiteSpace(userName) || string.IsNullOrWhiteSpace(currentPassword) || string.IsNullOrWhiteSpace(newPassword))
             {
-                return new ChangePasswordResponse(false, ErrorCode.invalid_input_format);
+                return new ChangePasswordResponse(false, ErrorCode.INVALID_INPUT);
             }
 
 

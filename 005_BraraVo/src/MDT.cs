@@ -165,6 +165,7 @@ namespace BraraVo
         public void SetSecurityToken(string token)
         {
             this.securityToken = token;
+            platform.NotifySecurityTokenUpdated();
         }
 
         /// <summary>
