@@ -7,10 +7,11 @@ using Android.Graphics;
 using Android.Views;
 using Android.Hardware;
 using System.Linq;
-using Camera = Android.Hardware.Camera;
 
 namespace NorneVia.Platform
 {
+    using Camera = Android.Hardware.Camera;
+
     /// <summary>
     /// Full-screen camera screen started by Platform.TakePhoto; it completes
     /// Platform.photoTakingTask with the JPEG bytes and the rotation to apply, or with null on

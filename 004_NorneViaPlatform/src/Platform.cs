@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Android.Content;
 using Android.Graphics;
 
-using NorneVia.Utils;
 
 namespace NorneVia.Platform
 {
