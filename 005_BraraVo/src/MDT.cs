@@ -220,8 +220,8 @@ namespace BraraVo
         }
 
         /// <summary>
-        /// Returns -1 when the item is not selected for download, 100 when the current version is
-        /// already the new one, otherwise the percent of chunks stored, e.g. 3 of 12 chunks gives
+        /// Returns 100 when the current version is already the new one, -1 when the item is not
+        /// selected for download, otherwise the percent of chunks stored, e.g. 3 of 12 chunks gives
         /// 25.
         /// </summary>
         public float GetOptionalItemDownloadStatus(string appDataIdentifier)
@@ -230,10 +230,10 @@ namespace BraraVo
             {
                 // Find returns null for an unknown identifier, so an unknown id throws here.
                 OptionalAppDataItem o = this.dbConnection.Find<OptionalAppDataItem>(appDataIdentifier);
-                if (!o.DownloadNew)
-                    return -1.0f;
                 if (o.CurrentVersion == o.NewVersion)
                     return 100.0f;
+                if (!o.DownloadNew)
+                    return -1.0f;
                 else
                 {
                     int chunks = this.dbConnection.ExecuteScalar<int>("SELECT COUNT(AppDataID) FROM AppDataItemChunk WHERE AppDataID = ? AND Version = ?", appDataIdentifier, o.NewVersion);
@@ -318,7 +318,8 @@ namespace BraraVo
             lock (this.dbConnection)
             {
                 byte[] data = this.dbConnection.ExecuteScalar<byte[]>("SELECT Data FROM AppDataItem WHERE AppDataID = ?", appDataIdentifier);
-                if (data != null)
+                // An item kept on disk has an empty Data blob.
+                if (data != null && data.Length > 0)
                     return null;
             }
 

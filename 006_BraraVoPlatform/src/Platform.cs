@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Json;
 using MobileDataTransferV2ServiceTypes;
 using System.IO;
 
@@ -15,7 +14,6 @@ using Android.Widget;
 using System.Security.Cryptography;
 using SQLite;
 using Android.Accounts;
-using Android.Locations;
 
 namespace BraraVo.Platform
 {

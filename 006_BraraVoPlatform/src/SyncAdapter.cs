@@ -165,15 +165,15 @@ namespace BraraVo.Platform
                     // Any failure stops the whole upload run, not just this item, so later items
                     // wait for the next sync. An auth error counts only as an auth exception, not
                     // also as an I/O exception.
-                    if (result != CommunicationResult.success)
+                    if (result != CommunicationResult.SUCCESS)
                     {
-                        if (result == CommunicationResult.authError)
+                        if (result == CommunicationResult.AUTHENTICATION_FAILED)
                         {
                             syncResult.Stats.NumAuthExceptions++;
                             return;
                         }
                         
-                        if (result == CommunicationResult.ioError)
+                        if (result == CommunicationResult.ERROR)
                         {
                             syncResult.Stats.NumIoExceptions++;
                         }
@@ -224,13 +224,13 @@ namespace BraraVo.Platform
 
                         switch (createResult.errorCode)
                         {
-                            // invalidMessage is grouped with invalidCredentials, so both stop
-                            // uploading and are counted as authentication failures.
-                            case MobileDataTransferV2ServiceTypes.ErrorCode.invalidCredentials:
-                            case MobileDataTransferV2ServiceTypes.ErrorCode.invalidMessage:
-                                return CommunicationResult.authError;
+                            // BAD_MESSAGE_ID is grouped with AUTH_FAILED, so both stop uploading
+                            // and are counted as authentication failures.
+                            case MobileDataTransferV2ServiceTypes.ErrorCode.AUTH_FAILED:
+                            case MobileDataTransferV2ServiceTypes.ErrorCode.BAD_MESSAGE_ID:
+                                return CommunicationResult.AUTHENTICATION_FAILED;
                             default:
-                                return CommunicationResult.ioError;
+                                return CommunicationResult.ERROR;
                         }
                     }
                 }
@@ -247,7 +247,7 @@ namespace BraraVo.Platform
                         MDT.Instance.UploadErrors.Add(message);
                     }
 
-                    return CommunicationResult.ioError;
+                    return CommunicationResult.ERROR;
                 }
 
                 var statusResult = uploadService.GetMessageStatus(item.ID, item.UploadKey);
@@ -263,7 +263,7 @@ namespace BraraVo.Platform
                             MDT.Instance.ErroredUpload = false;
                         }
                         
-                        return CommunicationResult.success;
+                        return CommunicationResult.SUCCESS;
                     }
 
                     return transmitChunks(item, statusResult.completedChunks, uploadService, dbConnection);
@@ -280,21 +280,20 @@ namespace BraraVo.Platform
 
                     switch (statusResult.errorCode)
                     {
-                        case MobileDataTransferV2ServiceTypes.ErrorCode.invalidCredentials:
-                            return CommunicationResult.authError;
+                        case MobileDataTransferV2ServiceTypes.ErrorCode.AUTH_FAILED:
+                            return CommunicationResult.AUTHENTICATION_FAILED;
                         // An expired or rejected upload key is cleared and saved, and success is
                         // returned so the caller keeps going. The item stays unsent, so the next
                         // pass of UploadData calls CreateMessage again and gets a fresh key.
-                        case MobileDataTransferV2ServiceTypes.ErrorCode.expiredUploadKey:
-                        case MobileDataTransferV2ServiceTypes.ErrorCode.invalidUploadKey:
+                        case MobileDataTransferV2ServiceTypes.ErrorCode.BAD_UPLOAD_KEY:
                             item.UploadKey = null;
                             lock (dbConnection)
                             {
                                 dbConnection.Update(item);
                             }
-                            return CommunicationResult.success;
+                            return CommunicationResult.SUCCESS;
                         default:
-                            return CommunicationResult.ioError;
+                            return CommunicationResult.ERROR;
                     }
                 }
             }
@@ -307,7 +306,7 @@ namespace BraraVo.Platform
                     MDT.Instance.ErroredUpload = true;
                     MDT.Instance.UploadErrors.Add(message);
                 }
-                return CommunicationResult.ioError;
+                return CommunicationResult.ERROR;
             }
         }
 
@@ -373,7 +372,7 @@ namespace BraraVo.Platform
                                 MDT.Instance.ErroredUpload = false;
                             }
                             
-                            return CommunicationResult.success;
+                            return CommunicationResult.SUCCESS;
                         }
                     }
                     else
@@ -385,7 +384,7 @@ namespace BraraVo.Platform
                             MDT.Instance.ErroredUpload = true;
                             MDT.Instance.UploadErrors.Add(message);
                         }
-                        return CommunicationResult.ioError;
+                        return CommunicationResult.ERROR;
                     }
                 }
 
@@ -397,7 +396,7 @@ namespace BraraVo.Platform
                     MDT.Instance.ErroredUpload = false;
                 }
             
-                return CommunicationResult.success;
+                return CommunicationResult.SUCCESS;
             }
         }
 

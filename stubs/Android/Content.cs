@@ -105,8 +105,7 @@ namespace Android.Content
         static readonly Dictionary<Type, Service> services = new Dictionary<Type, Service>();
         static Thread worker;
 
-        /// <summary>Syncs finished since the process started (for drivers waiting on a sync).</summary>
-        public static int CompletedSyncs { get; private set; }
+        static bool running;
 
         public static void RequestSync(Accounts.Account account, string authority, Bundle extras)
         {
@@ -163,6 +162,7 @@ namespace Android.Content
                     while (pending.Count == 0)
                         Monitor.Wait(gate);
                     next = pending.Dequeue();
+                    running = true;
                 }
                 try
                 {
@@ -175,22 +175,27 @@ namespace Android.Content
                 }
                 lock (gate)
                 {
-                    CompletedSyncs++;
+                    running = false;
                     Monitor.PulseAll(gate);
                 }
             }
         }
 
-        /// <summary>Blocks until a sync requested before this call has finished, or the time is up.</summary>
-        public static bool WaitForSync(TimeSpan timeout)
+        /// <summary>
+        /// Blocks until no sync runs or waits, or the time is up (the stand-in's way for a driver
+        /// to see that the syncs it requested are done).
+        /// </summary>
+        public static bool WaitForIdle(TimeSpan timeout)
         {
             var end = DateTime.UtcNow + timeout;
             lock (gate)
             {
-                int target = CompletedSyncs + 1;
-                while (CompletedSyncs < target)
-                    if (!Monitor.Wait(gate, end - DateTime.UtcNow > TimeSpan.Zero ? end - DateTime.UtcNow : TimeSpan.Zero) && DateTime.UtcNow >= end)
-                        return false;
+                while (running || pending.Count > 0)
+                {
+                    var left = end - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero) return false;
+                    Monitor.Wait(gate, left);
+                }
                 return true;
             }
         }

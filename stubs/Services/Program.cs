@@ -50,6 +50,15 @@ namespace Services
 
         public WebApplication App { get; private set; }
 
+        /// <summary>What the services did, a line each, as they print it.</summary>
+        public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
+
+        void Print(string line)
+        {
+            Log.Enqueue(line);
+            Console.WriteLine(line);
+        }
+
         public ServicesHost(string dataDir, string receivedDir)
         {
             this.dataDir = dataDir;
@@ -146,7 +155,7 @@ namespace Services
                 if (error == null && Hash(data) != hash) error = "CHUNK_HASH_MISMATCH";
                 if (error != null) return Json(new { ErrorCode = error });
                 m.Chunks[chunkNumber] = data;
-                Console.WriteLine($"chunk {chunkNumber} of message {messageID}");
+                Print($"chunk {chunkNumber} of message {messageID}");
                 lock (m)
                 {
                     if (!m.Completed && m.Chunks.Count == m.ChunkCount)
@@ -288,7 +297,7 @@ namespace Services
             var path = Path.Combine(receivedDir, folder, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, data);
-            Console.WriteLine($"received {data.Length} bytes: {path}");
+            Print($"received {data.Length} bytes: {path}");
         }
     }
 }
