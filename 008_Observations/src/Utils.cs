@@ -21,35 +21,35 @@ namespace Observations
             string message = null;
             switch (errorCode)
             {
-                case ErrorCode.Internal:
+                case ErrorCode.INTERNAL_ERROR:
                     message = "An internal error occurred in the authentication service.";
                     break;
-                case ErrorCode.AccountExpired:
-                case ErrorCode.AccountDisabled:
-                case ErrorCode.AccountLockedOut:
-                case ErrorCode.AccountRestricted:
-                case ErrorCode.LogonHoursRestricted:
+                case ErrorCode.ACCOUNT_DISABLED:
+                case ErrorCode.AD_DISABLED:
+                case ErrorCode.AD_LOCKED:
+                case ErrorCode.AD_RESTRICTED:
+                case ErrorCode.AD_OUTSIDE_HOURS:
                     message = "Your account is disabled or locked out.";
                     break;
-                case ErrorCode.InvalidUserId:
+                case ErrorCode.INVALID_USERNAME:
                     message = "Invalid User Name";
                     break;
-                case ErrorCode.IpAddressBlocked:
+                case ErrorCode.TOO_MANY_ATTEMPTS:
                     message = "Too many attempts to log in to this account have been made recently.";
                     break;
-                case ErrorCode.InvalidPassword:
+                case ErrorCode.INCORRECT_PASSWORD:
                     message = "Incorrect Password";
                     break;
-                case ErrorCode.IncorrectPasswordExpired:
+                case ErrorCode.PASSWORD_CHANGE_REQUIRED:
                     message = "The password on your account needs updating.";
                     break;
-                case ErrorCode.NewPasswordReset:
+                case ErrorCode.AD_PASSWORD_CHANGE_REQUIRED:
                     message = "The password on your account needs updating.";
                     break;
-                case ErrorCode.ActiveDirectoryError:
+                case ErrorCode.AD_UNKNOWN_ERROR:
                     message = "An unknown error occurred while authenticating your account against active directory.";
                     break;
-                case ErrorCode.PasswordChangeFailedComplexity:
+                case ErrorCode.PASSWORD_INSUFFICIENT:
                     message = "The new password was not sufficiently complex.\n\n";
                     // A failure fetching the policy must not hide the complexity error, so the
                     // fetch error is caught and appended instead.
@@ -67,7 +67,7 @@ namespace Observations
                         message += "There was a problem downloading the details of the password complexity requirements";
                     }
                     break;
-                case ErrorCode.PasswordChangeFailedHistory:
+                case ErrorCode.PASSWORD_USED_RECENTLY:
                     message = "This password has already been used for this account recently.";
                     break;
 
