@@ -5,6 +5,8 @@ using Android.Graphics;
 using ExifLib;
 using static BBUtility;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Observations.Droid.PlatformUtils))]
+
 namespace Observations.Droid
 {
     class PlatformUtils : IPlatformUtils
