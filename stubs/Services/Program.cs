@@ -199,6 +199,12 @@ namespace Services
 
             App.MapPost("/receiver/{org}", async (HttpRequest request, string org) =>
             {
+                // A receiver is down while data/receivers/ORG.down exists.
+                if (File.Exists(Path.Combine(dataDir, "receivers", org + ".down")))
+                {
+                    Print($"receiver {org} is down");
+                    return Results.StatusCode(503);
+                }
                 var body = new MemoryStream();
                 await request.Body.CopyToAsync(body);
                 Received("receiver-" + org, Guid.NewGuid() + ".bin", body.ToArray());

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using Xamarin.Forms;
+
+namespace Observations.Tests
+{
+    /// <summary>What a finger does to record an observation, and what the services received.</summary>
+    public static class Observe
+    {
+        public static T Find<T>(Element page, string name) => RunningApp.Find<T>(page, name);
+
+        public static void Type(InputView view, string text) => Phone.OnMain(() => view.Text = text);
+
+        public static OrganisationPage ChooseOrganisation(RunningApp app, int id)
+        {
+            Phone.Until(() => app.Shown is OrgListPage || app.Shown is OrganisationPage, what: "a page");
+            if (app.Shown is OrganisationPage shown && shown.OrgConfig.Id != id)
+                RunningApp.Tap(Find<Frame>(shown, "ChangeOrgFrame"));
+            if (app.Wait<Page>() is OrganisationPage same && same.OrgConfig.Id == id)
+                return same;
+            var list = app.Wait<OrgListPage>();
+            Phone.Until(() => app.App.OrgList != null, what: "the organisations");
+            RunningApp.TapItem(Find<CollectionView>(list, "OrganisationsList"), app.App.OrgList.Single(o => o.Id == id));
+            return app.Wait<OrganisationPage>();
+        }
+
+        public static ObservationPage Open(RunningApp app, int orgId, bool goodPractice)
+        {
+            var org = ChooseOrganisation(app, orgId);
+            RunningApp.Answer(true);
+            RunningApp.Click(Find<Button>(org, goodPractice ? "GoodPracticeButton" : "CloseCallButton"));
+            return app.Wait<ObservationPage>();
+        }
+
+        public static ProjectSelectPage OpenProjects(RunningApp app, ObservationPage page)
+        {
+            RunningApp.Click(Find<Button>(page, "SelectProjectButton"));
+            return app.Wait<ProjectSelectPage>();
+        }
+
+        public static void ChooseProject(RunningApp app, ObservationPage page, int projectId)
+        {
+            var select = OpenProjects(app, page);
+            Phone.OnMain(() => Find<ListView>(select, "ProjectsListView").SelectedItem = select.CurrentProjects.Single(p => p.Project.Id == projectId));
+            app.Wait<ObservationPage>();
+        }
+
+        public static Button ButtonWithText(Element page, string text) =>
+            Phone.OnMain(() => page.Descendants().OfType<Button>().First(b => b.Text == text));
+
+        /// <summary>Submits and confirms; waits for the thank-you text.</summary>
+        public static string Submit(ObservationPage page, int seconds = 60)
+        {
+            RunningApp.Answer(true);
+            RunningApp.Click(Find<Button>(page, "SubmitButton"));
+            var label = Find<Label>(page, "TransmittingMessageLabel");
+            Phone.Until(() => label.Text.StartsWith("Thank you"), seconds, "the submission to be sent");
+            return Phone.OnMain(() => label.Text);
+        }
+
+        /// <summary>The files received in a folder of the services, oldest first.</summary>
+        public static string[] Received(ServicesRunner services, string folder)
+        {
+            var dir = Path.Combine(services.ReceivedDir, folder);
+            return Directory.Exists(dir) ? Directory.GetFiles(dir).OrderBy(File.GetLastWriteTimeUtc).ToArray() : new string[0];
+        }
+
+        /// <summary>The entries of a bundle: a 1-byte name length, the name, a 4-byte length, the data.</summary>
+        public static List<(string name, byte[] data)> Entries(byte[] bundle)
+        {
+            var entries = new List<(string, byte[])>();
+            for (int i = 0; i < bundle.Length;)
+            {
+                int n = bundle[i++];
+                var name = Encoding.UTF8.GetString(bundle, i, n);
+                i += n;
+                int length = (int)BitConverter.ToUInt32(bundle, i);
+                i += 4;
+                entries.Add((name, bundle.Skip(i).Take(length).ToArray()));
+                i += length;
+            }
+            return entries;
+        }
+
+        public static XElement Xml(List<(string name, byte[] data)> entries) => XElement.Parse(Encoding.UTF8.GetString(entries.Last().data));
+    }
+}
