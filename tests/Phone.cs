@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.OS;
@@ -48,6 +49,17 @@ namespace Observations.Tests
             var path = Path.Combine(Path.GetTempPath(), "obs-tests", (name ?? Guid.NewGuid().ToString("N")) + ".jpg");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 90)) File.WriteAllBytes(path, data.ToArray());
+            return path;
+        }
+
+        /// <summary>A JPEG whose EXIF orientation tag (in an APP1 segment after SOI) is given.</summary>
+        public static string JpegWithOrientation(int width, int height, short orientation)
+        {
+            var path = Jpeg(width, height);
+            var jpeg = File.ReadAllBytes(path);
+            byte[] app1 = { 0xFF, 0xE1, 0, 34, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0,
+                (byte)'M', (byte)'M', 0, 42, 0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, (byte)orientation, 0, 0, 0, 0, 0, 0 };
+            File.WriteAllBytes(path, jpeg.Take(2).Concat(app1).Concat(jpeg.Skip(2)).ToArray());
             return path;
         }
 

@@ -100,5 +100,53 @@ namespace Observations.Tests
             Assert.Equal("False", (string)xml.Element("RequestNotification"));
             Assert.Null(xml.Element("PhotoFiles"));
         }
+    
+        /// <summary>Another app in front for a moment: the app sleeps and resumes.</summary>
+        class OtherApp : Android.App.Activity { }
+
+        static string FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "http://127.0.0.1:" + port + "/receiver/2";
+        }
+
+        static void Store(Guid id, byte[] data, string url)
+        {
+            using var db = new SQLite.SQLiteConnection(Path.Combine(Phone.FilesDir, "Observations.db3"));
+            db.Execute("INSERT INTO NonMDTTransfer (Id, Data, ServiceURL) VALUES (?, ?, ?)", id.ToString(), data, url);
+        }
+
+        static int Stored(Guid id)
+        {
+            using var db = new SQLite.SQLiteConnection(Path.Combine(Phone.FilesDir, "Observations.db3"));
+            return db.ExecuteScalar<int>("SELECT COUNT(*) FROM NonMDTTransfer WHERE Id = ?", id.ToString());
+        }
+
+        [Fact]
+        public void AStoredTransferIsSentAtStartAndAFaultedOneOnResume()
+        {
+            new RunningApp(services).Dispose();
+            var stored = Guid.NewGuid();
+            Store(stored, new byte[] { 1, 2, 3 }, services.Url + "/receiver/2");
+            var faulted = Guid.NewGuid();
+            Store(faulted, new byte[] { 4, 5, 6 }, FreePort());
+            int before = Received(services, "receiver-2").Length;
+
+            using var app = new RunningApp(services);
+            Phone.Until(() => Stored(stored) == 0, what: "the stored transfer");
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Received(services, "receiver-2")[before]));
+            Assert.Equal(1, Stored(faulted));
+
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(Phone.FilesDir, "Observations.db3")))
+                db.Execute("UPDATE NonMDTTransfer SET ServiceURL = ? WHERE Id = ?", services.Url + "/receiver/2", faulted.ToString());
+            Android.App.Application.Context.StartActivity(new Android.Content.Intent(Android.App.Application.Context, typeof(OtherApp)));
+            Phone.Until(() => Android.App.Activity.InFront is OtherApp, what: "the other app");
+            Phone.OnMain(() => Android.App.Activity.InFront.Finish());
+            Phone.Until(() => Stored(faulted) == 0, what: "the faulted transfer");
+            Assert.Equal(new byte[] { 4, 5, 6 }, File.ReadAllBytes(Received(services, "receiver-2")[before + 1]));
+        }
     }
 }
