@@ -16,7 +16,7 @@ namespace Observations.Tests
     {
         public readonly ServicesRunner Services;
 
-        public RunningApp(ServicesRunner services, string password = "Service#2020")
+        public RunningApp(ServicesRunner services, string password = "Service#2020", Intent intent = null)
         {
             Phone.Init();
             Services = services;
@@ -26,9 +26,11 @@ namespace Observations.Tests
             System.Environment.SetEnvironmentVariable("SERVICE_USER", "obsservice");
             System.Environment.SetEnvironmentVariable("SERVICE_PASSWORD", password);
             var before = Application.Current;
-            AndroidApp.Context.StartActivity(new Intent(AndroidApp.Context, typeof(Droid.MainActivity)));
+            AndroidApp.Context.StartActivity(intent ?? Launch());
             Phone.Until(() => Application.Current != before && Application.Current?.MainPage != null, what: "the app to start");
         }
+
+        public static Intent Launch() => new Intent(AndroidApp.Context, typeof(Droid.MainActivity));
 
         public App App => (App)Application.Current;
 

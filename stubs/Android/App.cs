@@ -48,6 +48,14 @@ namespace Android.App
         {
             Looper.MainLooper.Post(() =>
             {
+                var front = InFront;
+                if (front != null && front.GetType() == intent.Component && !front.finishing
+                    && (intent.Flags.HasFlag(ActivityFlags.SingleTop) || front.GetType().GetCustomAttributes(typeof(ActivityAttribute), false).OfType<ActivityAttribute>().Any(a => a.LaunchMode == Android.Content.PM.LaunchMode.SingleTop)))
+                {
+                    front.Intent = intent;
+                    front.OnNewIntent(intent);
+                    return;
+                }
                 var activity = (Activity)Activator.CreateInstance(intent.Component);
                 activity.Intent = intent;
                 var covered = InFront;
@@ -88,6 +96,7 @@ namespace Android.App
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
         protected virtual void OnDestroy() { }
+        protected virtual void OnNewIntent(Intent intent) { }
 
         public virtual void OnBackPressed() => Finish();
 
@@ -119,6 +128,7 @@ namespace Android.App
         public string Theme { get; set; }
         public bool MainLauncher { get; set; }
         public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
+        public Android.Content.PM.LaunchMode LaunchMode { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -148,6 +158,8 @@ namespace Android.App
 
 namespace Android.Content.PM
 {
+    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+
     [Flags]
     public enum ConfigChanges
     {

@@ -10,6 +10,8 @@ using Android.App;
 using Android.Content.Res;
 using Android.OS;
 
+using IParcelable = Android.OS.IParcelable;
+
 namespace Android.Content
 {
     public abstract class Context
@@ -25,6 +27,8 @@ namespace Android.Content
         public object GetSystemService(string name) => name == AccountService ? AccountManager.FromContext(this) : null;
 
         public virtual void StartActivity(Intent intent) => Activity.Start(intent);
+
+        public ContentResolver ContentResolver { get; } = new ContentResolver();
     }
 
     public class ContextWrapper : Context { }
@@ -39,18 +43,33 @@ namespace Android.Content
 
     public class Intent
     {
+        public const string ActionSend = "android.intent.action.SEND";
+        public const string ActionSendMultiple = "android.intent.action.SEND_MULTIPLE";
+        public const string ExtraStream = "android.intent.extra.STREAM";
+
+        readonly Dictionary<string, object> extras = new Dictionary<string, object>();
+
         public Intent() { }
         public Intent(Context context, Type type) { Component = type; }
 
         /// <summary>The activity or service class that the intent names.</summary>
         public Type Component { get; set; }
         public ActivityFlags Flags { get; private set; }
+        public string Action { get; set; }
 
         public Intent AddFlags(ActivityFlags flags)
         {
             Flags |= flags;
             return this;
         }
+
+        public Intent PutExtra(string name, int value) { extras[name] = value; return this; }
+        public Intent PutExtra(string name, IParcelable value) { extras[name] = value; return this; }
+        public Intent PutParcelableArrayListExtra(string name, IList<IParcelable> value) { extras[name] = value; return this; }
+
+        public int GetIntExtra(string name, int defaultValue) => extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
+        public IParcelable GetParcelableExtra(string name) => extras.TryGetValue(name, out var v) ? v as IParcelable : null;
+        public IList<IParcelable> GetParcelableArrayListExtra(string name) => extras.TryGetValue(name, out var v) ? v as IList<IParcelable> : null;
     }
 
     public class ContentProviderClient { }
@@ -93,8 +112,11 @@ namespace Android.Content
     /// adapter's OnPerformSync). A sync already waiting for the same account and authority is not
     /// queued twice. Periodic syncs repeat at their interval while automatic sync is on.
     /// </summary>
-    public static class ContentResolver
+    public class ContentResolver
     {
+        /// <summary>The content behind a file URI.</summary>
+        public System.IO.Stream OpenInputStream(Android.Net.Uri uri) => File.OpenRead(uri.Path);
+
         public const string SyncExtrasManual = "force";
         public const string SyncExtrasExpedited = "expedited";
 

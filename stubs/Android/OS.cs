@@ -98,6 +98,8 @@ namespace Android.OS
 
     public interface IBinder { }
 
+    public interface IParcelable { }
+
     public static class Environment
     {
         /// <summary>The device's storage: ANDROID_FILES_DIR, else a folder under the temp folder.</summary>
@@ -112,6 +114,20 @@ namespace Android.OS
                 return new Java.IO.File(path);
             }
         }
+    }
+}
+
+namespace Android.Net
+{
+    public class Uri : Android.OS.IParcelable
+    {
+        readonly System.Uri uri;
+        Uri(System.Uri uri) { this.uri = uri; }
+        public static Uri Parse(string uriString) => new Uri(new System.Uri(uriString));
+        public static Uri FromFile(Java.IO.File file) => new Uri(new System.Uri(System.IO.Path.GetFullPath(file.Path)));
+        public string Scheme => uri.Scheme;
+        public string Path => uri.LocalPath;
+        public override string ToString() => uri.ToString();
     }
 }
 
