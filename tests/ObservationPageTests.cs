@@ -15,10 +15,7 @@ namespace Observations.Tests
         public ObservationPageTests(ServicesRunner services)
         {
             this.services = services;
-            var orgs = Path.Combine(services.DataDir, "apps", "OBSERVATIONS", "organisations.xml");
-            File.WriteAllText(orgs, File.ReadAllText(orgs).Replace("http://127.0.0.1:5000", services.Url));
-            System.Environment.SetEnvironmentVariable("ANDROID_CAMERA_IMAGE", Phone.Jpeg(4000, 3000, "sensor"));
-            System.Environment.SetEnvironmentVariable("ANDROID_GPS", null);
+            Prepare(services);
             System.Environment.SetEnvironmentVariable("ANDROID_GALLERY_IMAGE", null);
         }
 
@@ -31,7 +28,6 @@ namespace Observations.Tests
             return cell.View.Descendants().OfType<Label>().Single(l => l.Text == "Unavailable").IsVisible;
         });
 
-        static void Back(RunningApp app) => Phone.OnMain(() => Android.App.Activity.InFront.OnBackPressed());
 
         [Fact]
         public void ProjectsAreSortedSearchedFilteredAndDisabledOnesCanBeRequested()
@@ -74,7 +70,7 @@ namespace Observations.Tests
             Assert.Same(select, app.Shown);
 
             System.Environment.SetEnvironmentVariable("ANDROID_GPS", "53.958,-1.093");
-            Back(app);
+            Back();
             select = OpenProjects(app, app.Wait<ObservationPage>());
             Phone.Until(() => Names(select)[0] == "York Platform 3", what: "nearest first");
             Assert.Equal("Office Works", Names(select).Last());
@@ -133,9 +129,7 @@ namespace Observations.Tests
             var stack = Find<StackLayout>(page, "PhotosStack");
             RunningApp.Click(Find<Button>(page, "GalleryPhotoButton"));
             Phone.Until(() => stack.Children.Count == 1, what: "the gallery photo");
-            RunningApp.Click(Find<Button>(page, "TakePhotoButton"));
-            Phone.Until(() => Android.App.Activity.InFront is NorneVia.Platform.CameraActivity c && !c.IsFinishing, what: "the camera");
-            Phone.OnMain(() => Android.App.Activity.InFront.FindViewById<Android.Widget.Button>(NorneVia.Platform.Resource.Id.take_photo_button).PerformClick());
+            TakePhoto(page);
             Phone.Until(() => stack.Children.Count == 2, what: "the camera photo");
             Assert.True(Find<RelativeLayout>(page, "PhotoLayout").IsVisible);
             Assert.False(Find<StackLayout>(page, "NoPhotosLayout").IsVisible);
@@ -144,10 +138,7 @@ namespace Observations.Tests
             RunningApp.Tap(Phone.OnMain(() => ((Grid)stack.Children[1]).Children.OfType<Frame>().Single()));
             Phone.Until(() => stack.Children.Count == 1, what: "the photo to go");
 
-            ChooseProject(app, page, 11);
-            Type(Find<Entry>(page, "LocationEntry"), "here");
-            Type(Find<Editor>(page, "WhatDidYouSeeEditor"), "seen");
-            Type(Find<Editor>(page, "WhatDidYouDoEditor"), "someone");
+            Fill(app, page, 11, "here", "seen", "someone");
             int before = Received(services, "OBSERVATIONS").Length;
             Submit(page);
             var entries = Entries(File.ReadAllBytes(Received(services, "OBSERVATIONS")[before]));
@@ -192,7 +183,7 @@ namespace Observations.Tests
 
             Type(Find<Entry>(page, "NameEntry"), "Ann");
             ChooseProject(app, page, 12);
-            Back(app);
+            Back();
             System.Environment.SetEnvironmentVariable("ANDROID_GPS", "51.5,-0.12");
             page = Open(app, 1, goodPractice: false);
             Assert.Equal("Ann", Find<Entry>(page, "NameEntry").Text);

@@ -13,6 +13,9 @@ namespace Observations.Tests
     {
         public static T Find<T>(Element page, string name) => RunningApp.Find<T>(page, name);
 
+        /// <summary>The back button.</summary>
+        public static void Back() => Phone.OnMain(() => Android.App.Activity.InFront.OnBackPressed());
+
         public static void Type(InputView view, string text) => Phone.OnMain(() => view.Text = text);
 
         public static OrganisationPage ChooseOrganisation(RunningApp app, int id)
@@ -47,6 +50,36 @@ namespace Observations.Tests
             var select = OpenProjects(app, page);
             Phone.OnMain(() => Find<ListView>(select, "ProjectsListView").SelectedItem = select.CurrentProjects.Single(p => p.Project.Id == projectId));
             app.Wait<ObservationPage>();
+        }
+
+        /// <summary>
+        /// The organisations' receivers at this run's services (the device downloads them anew);
+        /// the camera sees 4000x3000; no GPS fix.
+        /// </summary>
+        public static void Prepare(ServicesRunner services)
+        {
+            Phone.Init();
+            RunningApp.ForgetAppData();
+            var orgs = Path.Combine(services.DataDir, "apps", "OBSERVATIONS", "organisations.xml");
+            File.WriteAllText(orgs, File.ReadAllText(orgs).Replace("http://127.0.0.1:5000", services.Url));
+            System.Environment.SetEnvironmentVariable("ANDROID_CAMERA_IMAGE", Phone.Jpeg(4000, 3000, "sensor"));
+            System.Environment.SetEnvironmentVariable("ANDROID_GPS", null);
+        }
+
+        public static void Fill(RunningApp app, ObservationPage page, int projectId, string location, string seen, string done)
+        {
+            ChooseProject(app, page, projectId);
+            Type(Find<Entry>(page, "LocationEntry"), location);
+            Type(Find<Editor>(page, "WhatDidYouSeeEditor"), seen);
+            Type(Find<Editor>(page, "WhatDidYouDoEditor"), done);
+        }
+
+        /// <summary>Takes a photo with the camera screen that the page opens.</summary>
+        public static void TakePhoto(ObservationPage page)
+        {
+            RunningApp.Click(Find<Button>(page, "TakePhotoButton"));
+            Phone.Until(() => Android.App.Activity.InFront is NorneVia.Platform.CameraActivity c && !c.IsFinishing, what: "the camera");
+            Phone.OnMain(() => Android.App.Activity.InFront.FindViewById<Android.Widget.Button>(NorneVia.Platform.Resource.Id.take_photo_button).PerformClick());
         }
 
         public static Button ButtonWithText(Element page, string text) =>

@@ -38,7 +38,7 @@ namespace Observations.Tests
                 var page = Open(app, 1, goodPractice: true);
                 PhotosLoaded(page, 2);
                 Assert.Equal("York Platform 3", Find<Label>(page, "SelectedProjectLabel").Text);
-                Back(app);
+                Back();
 
                 RunningApp.Tap(Find<Frame>(app.Wait<OrganisationPage>(), "ChangeOrgFrame"));
                 app.Wait<OrgListPage>();
@@ -48,7 +48,5 @@ namespace Observations.Tests
                 PhotosLoaded(page, 1);
             }
         }
-
-        static void Back(RunningApp app) => Phone.OnMain(() => Android.App.Activity.InFront.OnBackPressed());
     }
 }

@@ -14,10 +14,7 @@ namespace Observations.Tests
         public SubmitTests(ServicesRunner services)
         {
             this.services = services;
-            var orgs = Path.Combine(services.DataDir, "apps", "OBSERVATIONS", "organisations.xml");
-            File.WriteAllText(orgs, File.ReadAllText(orgs).Replace("http://127.0.0.1:5000", services.Url));
-            System.Environment.SetEnvironmentVariable("ANDROID_CAMERA_IMAGE", Phone.Jpeg(4000, 3000, "sensor"));
-            System.Environment.SetEnvironmentVariable("ANDROID_GPS", null);
+            Prepare(services);
         }
 
         [Fact]
@@ -36,9 +33,7 @@ namespace Observations.Tests
             Type(Find<Editor>(page, "WhatDidYouSeeEditor"), "Barriers put up before lifting");
             Type(Find<Editor>(page, "WhatDidYouDoEditor"), "The lifting crew");
 
-            RunningApp.Click(Find<Button>(page, "TakePhotoButton"));
-            Phone.Until(() => Android.App.Activity.InFront is NorneVia.Platform.CameraActivity c && !c.IsFinishing, what: "the camera");
-            Phone.OnMain(() => Android.App.Activity.InFront.FindViewById<Android.Widget.Button>(NorneVia.Platform.Resource.Id.take_photo_button).PerformClick());
+            TakePhoto(page);
             Phone.Until(() => Find<StackLayout>(page, "PhotosStack").Children.Count == 1, what: "the photo");
 
             int before = Received(services, "OBSERVATIONS").Length;
@@ -74,10 +69,7 @@ namespace Observations.Tests
             Assert.True(Find<StackLayout>(page, "RequestNotificationLayout").IsVisible);
             Assert.False(Find<StackLayout>(page, "SupplierLayout").IsVisible);
 
-            ChooseProject(app, page, 21);
-            Type(Find<Entry>(page, "LocationEntry"), "Quay");
-            Type(Find<Editor>(page, "WhatDidYouSeeEditor"), "Loose rope on the quay");
-            Type(Find<Editor>(page, "WhatDidYouDoEditor"), "Coiled it away");
+            Fill(app, page, 21, "Quay", "Loose rope on the quay", "Coiled it away");
             Phone.OnMain(() => Find<Plugin.Segmented.Control.SegmentedControl>(page, "RiskLevelSelector").SelectedSegment = 2);
             Phone.OnMain(() => Find<Switch>(page, "ResolvedSwitch").IsToggled = true);
             Phone.OnMain(() => Find<Switch>(page, "CouldntTakePhoto").IsToggled = true);
