@@ -10,7 +10,7 @@ namespace Observations.Tests
 {
     public class CameraTests
     {
-        public CameraTests() => System.Environment.SetEnvironmentVariable("ANDROID_CAMERA_IMAGE", Phone.Jpeg(4000, 3000, "sensor"));
+        public CameraTests() => System.Environment.SetEnvironmentVariable("ANDROID_CAMERA_IMAGE", Phone.Jpeg(4000, 3000));
 
         static Task<Photo> OpenCamera(CameraOptions options)
         {

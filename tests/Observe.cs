@@ -62,7 +62,7 @@ namespace Observations.Tests
             RunningApp.ForgetAppData();
             var orgs = Path.Combine(services.DataDir, "apps", "OBSERVATIONS", "organisations.xml");
             File.WriteAllText(orgs, File.ReadAllText(orgs).Replace("http://127.0.0.1:5000", services.Url));
-            System.Environment.SetEnvironmentVariable("ANDROID_CAMERA_IMAGE", Phone.Jpeg(4000, 3000, "sensor"));
+            System.Environment.SetEnvironmentVariable("ANDROID_CAMERA_IMAGE", Phone.Jpeg(4000, 3000));
             System.Environment.SetEnvironmentVariable("ANDROID_GPS", null);
         }
 

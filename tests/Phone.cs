@@ -37,8 +37,8 @@ namespace Observations.Tests
             }
         }
 
-        /// <summary>A JPEG of the given size, written to a temp file; an orientation tag if given.</summary>
-        public static string Jpeg(int width, int height, string name = null)
+        /// <summary>A JPEG of the given size, written to a new file.</summary>
+        public static string Jpeg(int width, int height)
         {
             using var bmp = new SKBitmap(width, height);
             using (var canvas = new SKCanvas(bmp))
@@ -46,8 +46,7 @@ namespace Observations.Tests
                 canvas.Clear(SKColors.SkyBlue);
                 canvas.DrawRect(0, 0, width / 2, height / 2, new SKPaint { Color = SKColors.Red });
             }
-            var path = Path.Combine(Path.GetTempPath(), "obs-tests", (name ?? Guid.NewGuid().ToString("N")) + ".jpg");
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var path = Path.Combine(FilesDir, Guid.NewGuid().ToString("N") + ".jpg");
             using (var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 90)) File.WriteAllBytes(path, data.ToArray());
             return path;
         }
