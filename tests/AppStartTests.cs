@@ -63,6 +63,7 @@ namespace Observations.Tests
         {
             var list = app.Wait<OrgListPage>();
             Phone.Until(() => app.App.OrgList != null, what: "the organisations");
+            Android.Content.ContentResolver.WaitForIdle(System.TimeSpan.FromSeconds(60));
             return list;
         }
 

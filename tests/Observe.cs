@@ -27,6 +27,7 @@ namespace Observations.Tests
                 return same;
             var list = app.Wait<OrgListPage>();
             Phone.Until(() => app.App.OrgList != null, what: "the organisations");
+            Android.Content.ContentResolver.WaitForIdle(TimeSpan.FromSeconds(60));
             RunningApp.TapItem(Find<CollectionView>(list, "OrganisationsList"), app.App.OrgList.Single(o => o.Id == id));
             return app.Wait<OrganisationPage>();
         }
