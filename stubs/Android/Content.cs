@@ -10,7 +10,6 @@ using Android.App;
 using Android.Content.Res;
 using Android.OS;
 
-using IParcelable = Android.OS.IParcelable;
 
 namespace Android.Content
 {
