@@ -218,6 +218,18 @@ namespace Observations.Tests
             Assert.True(ContentResolver.WaitForIdle(TimeSpan.FromSeconds(60)));
             Assert.Equal(-1, mdt.GetOptionalItemDownloadStatus("Maps"));
             Assert.Null(mdt.GetAppDataItem("Maps"));
+
+            // An item the service withdraws goes with its file; items still offered stay.
+            mdt.StartDownloadingOptionalItem("Maps");
+            Assert.True(ContentResolver.WaitForIdle(TimeSpan.FromSeconds(60)));
+            var mapsFile = mdt.GetAppDataFilePath("Maps");
+            Assert.True(File.Exists(mapsFile));
+            WriteList("Big|1|false|false|false|a big item|big file.bin|big.bin");
+            Sync();
+            Assert.False(File.Exists(mapsFile));
+            Assert.DoesNotContain(mdt.GetOptionalAppDataList(), o => o.AppDataID == "Maps");
+            Assert.Equal(new[] { "Big" }, mdt.GetAppDataIDList());
+            Assert.Equal(big, File.ReadAllBytes(mdt.GetAppDataFilePath("Big")));
         }
 
         [Fact]

@@ -480,16 +480,8 @@ namespace BraraVo.Platform
                     lock (dbConnection)
                     {
                         // Local items no longer on the server are deleted. Both mandatory and
-                        // optional ones are removed, along with the files of optional ones.
-                        foreach (var id in existingList.Keys)
-                        {
-                            if (!masterList.ContainsKey(id))
-                            {
-                                dbConnection.Delete<AppDataItem>(existingList[id].AppDataID);
-                                syncResult.Stats.NumDeletes++;
-                            }
-                        }
-
+                        // optional ones are removed, along with the files of optional ones, which
+                        // go first while their AppDataItem rows still give the file names.
                         foreach (var optionalItem in dbConnection.Table<OptionalAppDataItem>())
                         {
                             if (!masterList.ContainsKey(optionalItem.AppDataID.ToLowerInvariant()))
@@ -497,6 +489,15 @@ namespace BraraVo.Platform
                                 dbConnection.Delete(optionalItem);
                                 Platform.DeleteAppDataFileStatic(optionalItem.AppDataID);
                                 Platform.DeleteAppDataTempFileStatic(optionalItem.AppDataID);
+                            }
+                        }
+
+                        foreach (var id in existingList.Keys)
+                        {
+                            if (!masterList.ContainsKey(id))
+                            {
+                                dbConnection.Delete<AppDataItem>(existingList[id].AppDataID);
+                                syncResult.Stats.NumDeletes++;
                             }
                         }
                     }
