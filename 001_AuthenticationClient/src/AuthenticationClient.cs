@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AuthenticationServiceTypes;
@@ -53,18 +54,19 @@ namespace AuthenticationClient
         }
 
         /// <summary>
-        /// Sends a get request usign the internal HttpClient
+        /// Sends a get request usign the internal HttpClient, or a post request when a form is given
         /// </summary>
         /// <typeparam name="T"> Type to parse </typeparam>
         /// <param name="URL">complete URL excluding the base URL</param>
-        private async Task<T> DoGetRequest<T>(string URL)
+        /// <param name="form">fields sent in the request body, so that passwords stay out of the URL</param>
+        private async Task<T> DoGetRequest<T>(string URL, Dictionary<string, string> form = null)
         {
-            HttpResponseMessage message = await httpClient.GetAsync(URL);
+            using HttpResponseMessage message = form == null ? await httpClient.GetAsync(URL) : await httpClient.PostAsync(URL, new FormUrlEncodedContent(form));
             if (message.IsSuccessStatusCode)
             {
                 Stream responseStream = message.Content.ReadAsStreamAsync().Result;
                 JsonSerializer serializer = new JsonSerializer();
-                JsonTextReader jsonTextReader = new JsonTextReader(new StreamReader(responseStream));
+                using JsonTextReader jsonTextReader = new JsonTextReader(new StreamReader(responseStream));
                 T result = serializer.Deserialize<T>(jsonTextReader);
                 return result;
             }
@@ -88,7 +90,7 @@ namespace AuthenticationClient
                 return new AuthenticationResponse(false, ErrorCode.INVALID_INPUT, null);
             }
 
-            return await DoGetRequest<AuthenticationResponse>("authenticate?username=" + Uri.EscapeDataString(userName) + "&password=" + Uri.EscapeDataString(password));
+            return await DoGetRequest<AuthenticationResponse>("authenticate", new Dictionary<string, string> { ["username"] = userName, ["password"] = password });
         }
 
         /// <summary>
@@ -125,7 +127,7 @@ namespace AuthenticationClient
             }
 
 
-            return await DoGetRequest<ChangePasswordResponse>("changePassword?userName=" + Uri.EscapeDataString(userName) + "&currentPassword=" + Uri.EscapeDataString(currentPassword) + "&newPassword=" + Uri.EscapeDataString(newPassword));
+            return await DoGetRequest<ChangePasswordResponse>("changePassword", new Dictionary<string, string> { ["userName"] = userName, ["currentPassword"] = currentPassword, ["newPassword"] = newPassword });
         }
 
         /// <summary>

@@ -95,7 +95,12 @@ namespace Services
             builder.WebHost.UseUrls("http://127.0.0.1:" + port);
             App = builder.Build();
             var auth = App.MapGroup("/AuthenticationService/service");
-            auth.MapGet("/authenticate", (string username, string password) => Json(Authenticate(username, password)));
+            // Passwords come in a form body, never in the URL.
+            auth.MapPost("/authenticate", async (HttpRequest request) =>
+            {
+                var form = await request.ReadFormAsync();
+                return Json(Authenticate(form["username"], form["password"]));
+            });
             auth.MapGet("/authenticateToken", (string token) =>
                 TokenUser(token) is string u ? Json(new { Success = true, UserName = users[u].Name, ExpiryTime = tokens[token].expiry })
                                              : Json(new { Success = false, ErrorCode = "INVALID_INPUT" }));
@@ -104,8 +109,11 @@ namespace Services
                 MinPasswordLength = policy["MinPasswordLength"], MinPasswordLengthNoSymbols = policy["MinPasswordLengthNoSymbols"],
                 MinPasswordLengthNoNumbers = policy["MinPasswordLengthNoNumbers"], MinPasswordLengthUnrestricted = policy["MinPasswordLengthUnrestricted"],
             }));
-            auth.MapGet("/changePassword", (string userName, string currentPassword, string newPassword) =>
-                ChangePassword(userName, currentPassword, newPassword) is string e ? Json(new { Success = false, ErrorCode = e }) : Json(new { Success = true }));
+            auth.MapPost("/changePassword", async (HttpRequest request) =>
+            {
+                var form = await request.ReadFormAsync();
+                return ChangePassword(form["userName"], form["currentPassword"], form["newPassword"]) is string e ? Json(new { Success = false, ErrorCode = e }) : Json(new { Success = true });
+            });
             auth.MapGet("/isUserInGroup", (string userName, string groupName) =>
                 users.TryGetValue(userName.ToLowerInvariant(), out var u) ? Json(new { Value = u.Groups.Contains(groupName, StringComparer.OrdinalIgnoreCase) })
                                                                          : Json(new { Value = false, ErrorCode = "INVALID_USERNAME" }));
