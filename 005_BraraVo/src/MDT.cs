@@ -222,14 +222,15 @@ namespace BraraVo
         /// <summary>
         /// Returns 100 when the current version is already the new one, -1 when the item is not
         /// selected for download, otherwise the percent of chunks stored, e.g. 3 of 12 chunks gives
-        /// 25.
+        /// 25. Throws ArgumentException for an unknown identifier.
         /// </summary>
         public float GetOptionalItemDownloadStatus(string appDataIdentifier)
         {
             lock (this.dbConnection)
             {
-                // Find returns null for an unknown identifier, so an unknown id throws here.
                 OptionalAppDataItem o = this.dbConnection.Find<OptionalAppDataItem>(appDataIdentifier);
+                if (o == null)
+                    throw new ArgumentException("Invalid optional app data item identifier");
                 if (o.CurrentVersion == o.NewVersion)
                     return 100.0f;
                 if (!o.DownloadNew)
