@@ -191,6 +191,20 @@ namespace Observations.Tests
             Assert.Equal("newer item", mdt.GetAppDataString("Small"));
             Assert.Equal(new[] { "Big", "Small" }, mdt.GetAppDataIDList().OrderBy(i => i));
             Assert.Null(mdt.GetAppDataItem("Dict"));
+
+            // A file-backed item whose assembled file fails its hash is fetched anew on the next sync.
+            var big2 = Random(1_200_000);
+            File.WriteAllBytes(Path.Combine(appDir, "big.bin"), big2);
+            WriteList("Big|2|false|false|false|a big item|big file.bin|big.bin");
+            using (var db = OwnDb())
+                foreach (var start in new[] { 0, 1048576 })
+                    db.Execute("INSERT INTO AppDataItemChunk (Key, AppDataID, StartPos, Version) VALUES (?, 'Big', ?, 2)", "Big-2-" + start, start);
+            File.WriteAllBytes(mdt.GetAppDataFilePath("Big") + ".temp", new byte[big2.Length]);
+            Sync();
+            Assert.Equal(1, mdt.GetAppDataVersion("Big"));
+            Sync();
+            Assert.Equal(2, mdt.GetAppDataVersion("Big"));
+            Assert.Equal(big2, mdt.GetAppDataItem("Big"));
         }
 
         [Fact]

@@ -123,6 +123,7 @@ namespace BraraVo.Platform
             {
                 var message = "OnPerformSync Error: " + err.InnerException.ToString();
                 Log.Error("VELTATOR", message);
+                syncResult.Stats.NumIoExceptions++;
                 if (MDT.Instance != null)
                 {
                     MDT.Instance.ErroredGeneral = true;
@@ -133,6 +134,7 @@ namespace BraraVo.Platform
             {
                 var message = "OnPerformSync Error: " + err.ToString();
                 Log.Error("VELTATOR", message);
+                syncResult.Stats.NumIoExceptions++;
                 if (MDT.Instance != null)
                 {
                     MDT.Instance.ErroredGeneral = true;
@@ -807,10 +809,14 @@ namespace BraraVo.Platform
                     fs.Close();
                 }
 
-                // A bad assembled file is deleted so the next attempt rewrites it. Its chunk rows
-                // are not deleted here.
+                // A bad assembled file is deleted with its chunk rows, so the next sync downloads
+                // it again from scratch.
                 if (hash != masterItem.dataHash)
                 {
+                    lock (dbConnection)
+                    {
+                        dbConnection.Execute("DELETE FROM AppDataItemChunk WHERE AppDataID = ?", masterItem.identifier);
+                    }
                     File.Delete(tempFilePath);
                     throw new Exception("Hash mismatch in assembled item (file)");
                 }
