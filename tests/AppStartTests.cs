@@ -29,6 +29,13 @@ namespace Observations.Tests
             Assert.False(RunningApp.Find<CollectionView>(page, "OrganisationsList").IsVisible);
             Assert.Null(app.App.OrgList);
 
+            // Leaving the page and coming back while the list is missing keeps it watching.
+            RunningApp.Tap(RunningApp.Find<Frame>(page, "InfoLabelFrame"));
+            app.Wait<InfoPage>();
+            System.Threading.Thread.Sleep(1500); // longer than a tick of the page's timer
+            Observe.Back();
+            app.Wait<OrgListPage>();
+
             File.WriteAllLines(list, full);
             BraraVo.MDT.Instance.ForceStartAppDataUpdate();
             Phone.Until(() => RunningApp.Find<CollectionView>(page, "OrganisationsList").IsVisible, what: "the organisations");

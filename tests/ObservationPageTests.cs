@@ -206,9 +206,12 @@ namespace Observations.Tests
         public void AnOrganisationWithoutItsProjectListGoesBack()
         {
             var list = Path.Combine(services.DataDir, "apps", "OBSERVATIONS", "list.txt");
-            File.WriteAllLines(list, File.ReadAllLines(list).Where(l => !l.StartsWith("Projects_2")));
+            var full = File.ReadAllLines(list);
             using var app = new RunningApp(services);
-            Android.Content.ContentResolver.WaitForIdle(TimeSpan.FromSeconds(30));
+            ChooseProject(app, Open(app, 2, goodPractice: false), 21);
+            Back();
+            File.WriteAllLines(list, full.Where(l => !l.StartsWith("Projects_2")));
+            Sync();
             int alerts = RunningApp.AlertCount;
             var org = ChooseOrganisation(app, 2);
             RunningApp.Answer(true);
@@ -216,6 +219,18 @@ namespace Observations.Tests
             Phone.Until(() => RunningApp.AlertCount > alerts + 1, what: "the load failure");
             Assert.Equal("Project List Load Failed", RunningApp.WaitAlert(alerts + 1).Title);
             app.Wait<OrganisationPage>();
+
+            // Once the list is back, the project chosen before it went is still remembered.
+            File.WriteAllLines(list, full);
+            Sync();
+            Assert.Equal("Quay Wall", Find<Label>(Open(app, 2, goodPractice: false), "SelectedProjectLabel").Text);
+        }
+
+        static void Sync()
+        {
+            Android.Content.ContentResolver.WaitForIdle(TimeSpan.FromSeconds(30));
+            BraraVo.MDT.Instance.ForceStartAppDataUpdate();
+            Android.Content.ContentResolver.WaitForIdle(TimeSpan.FromSeconds(30));
         }
     }
 }

@@ -67,8 +67,10 @@ namespace Observations
 
 		protected override void OnDisappearing()
 		{
-			// Unsubscribing keeps a closed page from receiving further position events.
+			// Unsubscribing keeps a closed page from receiving further position events, and
+			// listening stops until the page appears again.
 			CrossGeolocator.Current.PositionChanged -= LocationChanged;
+			CrossGeolocator.Current.StopListeningAsync();
 		}
 
 		/// <summary>

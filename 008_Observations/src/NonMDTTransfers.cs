@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Xamarin.Forms;
 
 namespace Observations
@@ -10,7 +11,7 @@ namespace Observations
 	static class NonMDTTransfers
 	{
 
-		static Dictionary<Guid, Task> transferTasks = new Dictionary<Guid, Task>();
+		static ConcurrentDictionary<Guid, Task> transferTasks = new ConcurrentDictionary<Guid, Task>();
 
 		public static void InitFromDB()
 		{
@@ -69,7 +70,7 @@ namespace Observations
 					Database.DeleteNonMDTTransfer(id);
 					// Removed only after the stored copy is deleted, so a record is never dropped
 					// while still unsent.
-					transferTasks.Remove(id);
+					transferTasks.TryRemove(id, out _);
 				}
 				else
 				{
@@ -82,12 +83,12 @@ namespace Observations
 		static async Task<bool> DoTransfer(Guid id, byte[] data, string serviceURL)
 		{
 			bool success = false;
-			HttpClient http = new HttpClient();
+			using HttpClient http = new HttpClient();
 			while (!success)
 			{
 				Console.WriteLine("non mdt transmit: " + id.ToString());
 				ByteArrayContent content = new ByteArrayContent(data);
-				var response = await http.PostAsync(serviceURL, content);
+				using var response = await http.PostAsync(serviceURL, content);
 				string result = await response.Content.ReadAsStringAsync();
 				// Success needs both a 2xx status and a body of "received" in any letter case.
 				success = response.IsSuccessStatusCode && result.ToLower() == "received";

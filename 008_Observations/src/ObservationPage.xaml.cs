@@ -797,7 +797,7 @@ namespace Observations
                 CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromSeconds(1)).ContinueWith(t =>
                 {
                     currentPosition = new Position(t.Result.Latitude, t.Result.Longitude);
-                });
+                }, TaskContinuationOptions.OnlyOnRanToCompletion);
 
                 CrossGeolocator.Current.PositionChanged += LocationChanged;
                 CrossGeolocator.Current.StartListeningAsync(TimeSpan.FromSeconds(10), 0, false);
@@ -848,8 +848,9 @@ namespace Observations
         {
             // The project is remembered per organisation, but the personal details are shared
             // across all organisations. A null project stores a null setting, which then fails to
-            // parse on reload.
-            Database.SetSetting("SelectedProjectID_" + orgConfig.Id, selectedProject?.Id.ToString());
+            // parse on reload. Without a project list the remembered project is kept.
+            if (!projectsLoadFailed)
+                Database.SetSetting("SelectedProjectID_" + orgConfig.Id, selectedProject?.Id.ToString());
             Database.SetSetting("EnteredSupplier", SupplierEntry.Text);
             Database.SetSetting("EnteredName", NameEntry.Text);
             Database.SetSetting("EnteredEmail", EmailEntry.Text);

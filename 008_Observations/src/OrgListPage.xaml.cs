@@ -48,7 +48,9 @@ namespace Observations
             if (OrgList == null)
             {
                 // Run one check at once so an already downloaded list shows without waiting a
-                // second. The timer only starts if that check asks to continue.
+                // second. The timer only starts if that check asks to continue, so runTimer, which
+                // OnDisappearing clears, is set again first.
+                runTimer = true;
                 runTimer = DownloadingDataCheck();
                 if (runTimer)
                 {
@@ -82,6 +84,9 @@ namespace Observations
         /// </summary>
         bool DownloadingDataCheck()
         {
+            if (MDT.Instance == null)
+                return runTimer;
+
             if (MDT.Instance.ErroredGeneral || MDT.Instance.ErroredDownload || MDT.Instance.ErroredUpload || ((App)Application.Current).AuthIsErrored)
             {
                 ErrorButton.IsVisible = true;
@@ -90,9 +95,6 @@ namespace Observations
             {
                 ErrorButton.IsVisible = false;
             }
-
-            if (MDT.Instance == null)
-                return runTimer;
 
             if (OrgList != null)
             {
@@ -181,6 +183,7 @@ namespace Observations
                 // Removes this page after the push, so going back from the organisation page does
                 // not return here.
                 Navigation.RemovePage(this);
+                Application.Current.PropertyChanged -= AppPropertyChanged;
                 orgPageLoading = false;
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using BraraVo;
 using Plugin.Geolocator.Abstractions;
@@ -72,13 +73,13 @@ namespace Observations
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        // t.Result throws if the one-second position request failed or timed out.
-                        // It is read on the main thread because RefreshProjects touches UI
-                        // controls.
+                        // This runs only once the one-second position request has a fix; a
+                        // failure or timeout leaves the list as it is. It is read on the main
+                        // thread because RefreshProjects touches UI controls.
                         currentPosition = t.Result;
                         RefreshProjects();
                     });
-                });
+                }, TaskContinuationOptions.OnlyOnRanToCompletion);
                 Plugin.Geolocator.CrossGeolocator.Current.PositionChanged += LocationChanged;
                 Plugin.Geolocator.CrossGeolocator.Current.StartListeningAsync(TimeSpan.FromSeconds(10), 0);
             }
@@ -86,9 +87,9 @@ namespace Observations
 
         protected override void OnDisappearing()
         {
-            // Only the handler is removed; listening is not stopped here. Every OnAppearing
-            // subscribes again, so this keeps one handler attached per appearance.
+            // Listening stops with the handler; every OnAppearing subscribes and starts it again.
             Plugin.Geolocator.CrossGeolocator.Current.PositionChanged -= LocationChanged;
+            Plugin.Geolocator.CrossGeolocator.Current.StopListeningAsync();
         }
 
         private void LocationChanged(object sender, PositionEventArgs e)
