@@ -33,6 +33,12 @@ namespace NorneVia.Platform
         private int rotation;
 
         /// <summary>
+        /// Set by the first tap on the capture button, so a quick second tap takes no second
+        /// picture; cleared when the camera is opened again.
+        /// </summary>
+        private bool takingPicture;
+
+        /// <summary>
         /// Surface that shows the live preview and resizes the frame so the preview keeps the
         /// camera's aspect ratio.
         /// </summary>
@@ -172,6 +178,7 @@ namespace NorneVia.Platform
             }
 
             camera = Camera.Open();
+            takingPicture = false;
             var parameters = camera.GetParameters();
             // Picks the largest supported size by pixel count; the list must not be empty or Last
             // throws.
@@ -192,11 +199,14 @@ namespace NorneVia.Platform
 
         /// <summary>
         /// Releases the camera whenever the screen is hidden so other apps can open it; startCamera
-        /// reopens it on the next OnStart.
+        /// reopens it on the next OnStart. When OnStart closed the screen without opening the
+        /// camera there is nothing to release.
         /// </summary>
         protected override void OnStop()
         {
             base.OnStop();
+            if (camera == null)
+                return;
 
             camera.StopPreview();
             camera.Release();
@@ -231,6 +241,9 @@ namespace NorneVia.Platform
 
         async void TakePhotoButton_Click(object sender, EventArgs e)
         {
+            if (takingPicture)
+                return;
+            takingPicture = true;
             // Only the JPEG callback is requested; its bytes are still unrotated.
             camera.TakePicture(null, null, null, this);
         }

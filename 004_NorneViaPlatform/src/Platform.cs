@@ -121,7 +121,7 @@ namespace NorneVia.Platform
             });
 
             // Wait for the resizing and saving tasks to complete
-            Task.WaitAll(saveLargeTask, saveThumbnailTask);
+            await Task.WhenAll(saveLargeTask, saveThumbnailTask);
 
             bmp.Dispose();
 
@@ -146,6 +146,8 @@ namespace NorneVia.Platform
 
             var memStream = new MemoryStream();
             await newBmp.CompressAsync(Bitmap.CompressFormat.Jpeg, jpegQuality, memStream);
+            bmp.Dispose();
+            newBmp.Dispose();
             return memStream.ToArray();
         }
     }
