@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 
 namespace AuthenticationServiceTypes
 {
+    [DataContract]
     public class BoolResponse
     {
         [DataMember(Name = "Value", Order = 1)]

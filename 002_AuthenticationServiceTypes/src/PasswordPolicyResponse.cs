@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 
 namespace AuthenticationServiceTypes
 {
+    [DataContract]
     public class PasswordPolicyResponse
     {
         [DataMember(Name = "MinPasswordLength", Order = 1)]
