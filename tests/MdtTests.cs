@@ -55,7 +55,7 @@ namespace Observations.Tests
         void Init(string user, string password, string token = null, int interval = 3600) =>
             MDT.Init("OBSERVATIONS", interval, services.AuthUrl, services.MdtUrl, user, password, token);
 
-        static void Sync()
+        internal static void Sync()
         {
             ContentResolver.WaitForIdle(TimeSpan.FromSeconds(30));
             MDT.Instance.ForceStartAppDataUpdate();

@@ -211,7 +211,7 @@ namespace Observations.Tests
             ChooseProject(app, Open(app, 2, goodPractice: false), 21);
             Back();
             File.WriteAllLines(list, full.Where(l => !l.StartsWith("Projects_2")));
-            Sync();
+            MdtTests.Sync();
             int alerts = RunningApp.AlertCount;
             var org = ChooseOrganisation(app, 2);
             RunningApp.Answer(true);
@@ -222,15 +222,8 @@ namespace Observations.Tests
 
             // Once the list is back, the project chosen before it went is still remembered.
             File.WriteAllLines(list, full);
-            Sync();
+            MdtTests.Sync();
             Assert.Equal("Quay Wall", Find<Label>(Open(app, 2, goodPractice: false), "SelectedProjectLabel").Text);
-        }
-
-        static void Sync()
-        {
-            Android.Content.ContentResolver.WaitForIdle(TimeSpan.FromSeconds(30));
-            BraraVo.MDT.Instance.ForceStartAppDataUpdate();
-            Android.Content.ContentResolver.WaitForIdle(TimeSpan.FromSeconds(30));
         }
     }
 }
