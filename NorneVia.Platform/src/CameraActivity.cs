@@ -151,8 +151,8 @@ namespace NorneVia.Platform
             SetContentView(Resource.Layout.activity_camera);
 
 
-            var buttonTest = FindViewById<Button>(Resource.Id.take_photo_button);
-            buttonTest.Click += TakePhotoButton_Click;
+            var takePhotoButton = FindViewById<Button>(Resource.Id.take_photo_button);
+            takePhotoButton.Click += TakePhotoButton_Click;
         }
 
         void startCamera()

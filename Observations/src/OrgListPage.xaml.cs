@@ -124,10 +124,10 @@ namespace Observations
         private async void ErrorButton_Clicked(object sender, EventArgs e)
         {
             // DisplayAlert returns true only for the "Technical Details" button.
-            var a = await DisplayAlert("Communications Error", "The application cannot connect to the server. Please ensure you have a working internet connection.", "Technical Details", "Close");
-            if (a)
+            var showDetails = await DisplayAlert("Communications Error", "The application cannot connect to the server. Please ensure you have a working internet connection.", "Technical Details", "Close");
+            if (showDetails)
             {
-                var i = MDT.Instance;
+                var mdt = MDT.Instance;
 
                 System.Text.StringBuilder err = new System.Text.StringBuilder();
 
@@ -138,25 +138,25 @@ namespace Observations
                     err.AppendLine(((App)Application.Current).AuthError);
                 }
 
-                if (i.ErroredGeneral)
+                if (mdt.ErroredGeneral)
                 {
                     err.AppendLine();
                     err.AppendLine("General Errors:");
-                    err.AppendLine(string.Join("\n", i.GeneralErrors));
+                    err.AppendLine(string.Join("\n", mdt.GeneralErrors));
                 }
 
-                if (i.ErroredUpload)
+                if (mdt.ErroredUpload)
                 {
                     err.AppendLine();
                     err.AppendLine("Upload Errors:");
-                    err.AppendLine(string.Join("\n", i.UploadErrors));
+                    err.AppendLine(string.Join("\n", mdt.UploadErrors));
                 }
 
-                if (i.ErroredDownload)
+                if (mdt.ErroredDownload)
                 {
                     err.AppendLine();
                     err.AppendLine("Download Errors:");
-                    err.AppendLine(string.Join("\n", i.DownloadErrors));
+                    err.AppendLine(string.Join("\n", mdt.DownloadErrors));
                 }
 
                 if (await DisplayAlert("Error Details", err.ToString(), "Copy to clipboard", "Close"))
