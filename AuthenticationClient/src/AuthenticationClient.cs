@@ -67,8 +67,7 @@ namespace AuthenticationClient
                 Stream responseStream = message.Content.ReadAsStreamAsync().Result;
                 JsonSerializer serializer = new JsonSerializer();
                 using JsonTextReader jsonTextReader = new JsonTextReader(new StreamReader(responseStream));
-                T result = serializer.Deserialize<T>(jsonTextReader);
-                return result;
+                return serializer.Deserialize<T>(jsonTextReader);
             }
             
             // if the request was not successful simply throw an exception that is of type RequestFailedException

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using MobileDataTransferV2ServiceTypes;
-using System.IO;
 
-using BraraVo.Platform;
 using Android.App;
 using Android.Content;
 using Android.OS;

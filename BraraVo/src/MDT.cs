@@ -238,7 +238,7 @@ namespace BraraVo
                 else
                 {
                     int chunks = this.dbConnection.ExecuteScalar<int>("SELECT COUNT(AppDataID) FROM AppDataItemChunk WHERE AppDataID = ? AND Version = ?", appDataIdentifier, o.NewVersion);
-                    return 100.0f * (float)chunks / o.NewVersionDownloadChunks;
+                    return 100.0f * chunks / o.NewVersionDownloadChunks;
                 }
             }
         }

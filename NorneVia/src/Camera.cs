@@ -22,8 +22,7 @@ namespace NorneVia{
                 options = new CameraOptions();
             }
 
-            var result = await Platform.TakePhoto(options);
-            return result;
+            return await Platform.TakePhoto(options);
         }
 
         #region Properties

@@ -96,7 +96,7 @@ namespace Observations.Droid
                 var dims = Utils.CalculateThumbnailDimensions(MaxSize, resized.Width, resized.Height);
                 // One factor for both axes keeps the aspect ratio. It comes from the unrotated
                 // width.
-                var scale = (float)dims.Item1 / (float)resized.Width;
+                var scale = (float)dims.Item1 / resized.Width;
 
                 // rotation and scaling calculation
                 Matrix matrix = new Matrix();
@@ -110,7 +110,7 @@ namespace Observations.Droid
                     rotatedResized.Compress(Bitmap.CompressFormat.Jpeg, (int)jpegQualityPercentage, resizedJpegData);
                     // Measured after rotation, so a 1000x750 decode rotated 90 degrees gives
                     // 750/1000 = 0.75.
-                    calculatedAspect = (float)rotatedResized.Width / (float)rotatedResized.Height;
+                    calculatedAspect = (float)rotatedResized.Width / rotatedResized.Height;
                     return resizedJpegData.ToArray();
                 }
             }

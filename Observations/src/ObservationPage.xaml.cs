@@ -120,8 +120,8 @@ namespace Observations
             {
                 var photo = await NorneVia.Camera.TakePhoto(new NorneVia.CameraOptions
                 {
-                    jpegQualityPercentage = 85,
-                    MaxResolution = 2880,
+                    jpegQualityPercentage = Settings.JpegQuality,
+                    MaxResolution = Settings.MaxPhotoRes,
                     ThumbnailResolution = thumbSize,
                 });
 
@@ -131,7 +131,7 @@ namespace Observations
                     {
                         Data = photo.data,
                         Thumbnail = ImageSource.FromStream(() => new MemoryStream(photo.thumbnailData)),
-                        aspect = (float)photo.width / (float)photo.height
+                        aspect = (float)photo.width / photo.height
                     };
 
                     photos.Add(item);
@@ -272,7 +272,7 @@ namespace Observations
         {
             var orientation = ExifReader.ReadJpeg(new MemoryStream(tempPhotoData)).Orientation;
 
-            var photoData = Utils.Platform.ResizePhoto(tempPhotoData, 2880, 85f, exifOrientationOverride);
+            var photoData = Utils.Platform.ResizePhoto(tempPhotoData, Settings.MaxPhotoRes, Settings.JpegQuality, exifOrientationOverride);
             var thumbnailData = Utils.Platform.ResizePhoto(tempPhotoData, thumbSize, 100f, out float aspect, exifOrientationOverride);
 
             var item = new ObservationPage.PhotoItem
